@@ -1,0 +1,40 @@
+using System;
+
+namespace Mellaria.SAF.SAFParser
+{
+    /// <summary>
+    /// The type of a token in the expression being parsed.
+    /// </summary>
+    internal enum TokenType { Error, EOF, String, Number, Date, Identifier, Operator };
+
+    /// <summary>
+    /// A type of operator.
+    /// </summary>
+    internal enum OperatorType
+    {
+        /// <summary>
+        /// Operator tokens keep only their text, so this mapping is not made here.
+        /// </summary>
+        Nop,
+        Plus,
+        Minus,
+        Star,
+        Div,
+        Assign,
+        LParen,
+        RParen,
+        Comma,
+        SemiColon,
+        Percentage,
+        Equal,
+        NotEqual,
+        Greater,
+        Less,
+        GreaterEqual,
+        LessEqual,
+        And,
+        Or,
+        Not
+        
+    }
+}//namespace
