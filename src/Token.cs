@@ -14,4 +14,40 @@ namespace Mellaria.SAF.SAFParser
             Value = value;
         }
     }
+
+    /// <summary>
+    /// The type of a token in the expression being parsed.
+    /// </summary>
+    internal enum TokenType { Error, EOF, String, Number, Date, Identifier, Operator };
+
+    /// <summary>
+    /// A type of operator.
+    /// </summary>
+    internal enum OperatorType
+    {
+        /// <summary>
+        /// Operator tokens keep only their text, so this mapping is not made here.
+        /// </summary>
+        Nop,
+        Plus,
+        Minus,
+        Star,
+        Div,
+        Assign,
+        LParen,
+        RParen,
+        Comma,
+        SemiColon,
+        Percentage,
+        Equal,
+        NotEqual,
+        Greater,
+        Less,
+        GreaterEqual,
+        LessEqual,
+        And,
+        Or,
+        Not
+        
+    }
 }
