@@ -358,6 +358,7 @@ namespace Mellaria.SAF.SAFParser
                 {
                     IsError = true;
                     ErrMsg = "Error parsing expression";
+                    return;
                 }
             } while (Lookahead.Type != TokenType.EOF);
 

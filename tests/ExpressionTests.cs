@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Mellaria.SAF.SAFParser;
 using Xunit;
 
@@ -99,6 +100,16 @@ namespace Mellaria.SAF.SAFParser.Tests
             AssertError("");
             AssertError("'abc");
             AssertError("1 . 2");
+        }
+
+        [Fact(Timeout = 10000)]
+        public async Task ReportsWrongArgumentSeparatorWithoutHanging()
+        {
+            await Task.Run(() =>
+            {
+                AssertError("f(not 1)");
+                AssertError("f(1 'abc");
+            });
         }
 
         [Fact]
