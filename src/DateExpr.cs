@@ -249,8 +249,19 @@ namespace Mellaria.SAF.SAFParser
                 default:
                     return refDate;
 
+                case "YEAR":
+                    return new DateTime(refDate.Year, 1, 1);
+
+                case "QUARTER":
+                    return new DateTime(refDate.Year, (refDate.Month - 1) / 3 * 3 + 1, 1);
+
                 case "MONTH":
                     return new DateTime(refDate.Year, refDate.Month, 1);
+
+                case "DECADE":
+                    // A month's decades begin on the 1st, 11th and 21st; the third runs to its end.
+                    return new DateTime(refDate.Year, refDate.Month,
+                        Math.Min((refDate.Day - 1) / 10, 2) * 10 + 1);
 
                 case "WEEK":
                     // Weeks start on Monday: Sunday (DayOfWeek 0) goes back 6 days, any other day

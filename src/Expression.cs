@@ -46,6 +46,8 @@ namespace Mellaria.SAF.SAFParser
                 // IsError set.
                 if (IsError || TokenStack.Count == 0 || Lookahead.Type != TokenType.EOF)
                 {
+                    if (ErrMsg == "")
+                        ErrMsg = "Error parsing expression";
                     IsError = true;
                     return 0;
                 }

@@ -99,9 +99,9 @@ namespace Mellaria.SAF.SAFParser
                     NumValue = num;
                     break;
                 case TokenType.Operator:
-                    // An operator string that is not in the table throws KeyNotFoundException
-                    // here.
-                    OpType = OpMap[StrValue];
+                    // An operator string that is not in the table, such as "!" or ".", keeps Nop,
+                    // which the parser then reports as an error.
+                    OpMap.TryGetValue(StrValue, out OpType);
                     break;
                 case TokenType.Identifier:
                     // Words such as AND, OR and NOT, in any case, become operator tokens instead

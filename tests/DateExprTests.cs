@@ -72,6 +72,14 @@ namespace Mellaria.SAF.SAFParser.Tests
             var monday = ComputeDate("CURRENT WEEK");
             Assert.Equal(DayOfWeek.Monday, monday.DayOfWeek);
             Assert.InRange((today - monday).Days, 0, 6);
+            Assert.Equal(new DateTime(today.Year, 1, 1), ComputeDate("current year"));
+            var quarter = ComputeDate("current kvartal");
+            Assert.Equal(1, quarter.Day);
+            Assert.Equal(1, quarter.Month % 3);
+            Assert.InRange(today.Month - quarter.Month, 0, 2);
+            var decade = ComputeDate("current dekaad");
+            Assert.Contains(decade.Day, new[] { 1, 11, 21 });
+            Assert.InRange(today.Day - decade.Day, 0, 10);
         }
 
         [Fact]

@@ -100,6 +100,9 @@ namespace Mellaria.SAF.SAFParser.Tests
             AssertError("");
             AssertError("'abc");
             AssertError("1 . 2");
+            var expression = new Expression(new Callback());
+            expression.Evaluate("1 ! 2");
+            Assert.Equal("Error parsing expression", expression.ErrMsg);
         }
 
         [Fact(Timeout = 10000)]
