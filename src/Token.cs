@@ -26,7 +26,8 @@ namespace Mellaria.SAF.SAFParser
     internal enum OperatorType
     {
         /// <summary>
-        /// Operator tokens keep only their text, so this mapping is not made here.
+        /// No operator: the kind of every token that is not an operator, and of an operator that
+        /// the lexer does not know.
         /// </summary>
         Nop,
         Plus,
