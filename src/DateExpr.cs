@@ -264,10 +264,10 @@ namespace Mellaria.SAF.SAFParser
                         Math.Min((refDate.Day - 1) / 10, 2) * 10 + 1);
 
                 case "WEEK":
-                    // Weeks start on Monday: Sunday (DayOfWeek 0) goes back 6 days, any other day
-                    // goes back DayOfWeek - 1, e.g. Wednesday (3) goes back 2.
+                    // Weeks start on Monday: Sunday goes back 6 days, any other day goes back
+                    // DayOfWeek - 1, e.g. Wednesday (3) goes back 2.
                     return refDate.AddDays(
-                        (refDate.DayOfWeek != 0 ? -(int)refDate.DayOfWeek + 1 : -6));
+                        (refDate.DayOfWeek != DayOfWeek.Sunday ? -(int)refDate.DayOfWeek + 1 : -6));
             }
         }
 
