@@ -39,7 +39,7 @@ namespace Mellaria.SAF.SAFParser
         List<char> _expr;
         int _exprPtr;
         readonly List<Token> _tokens;
-        string _s = "";
+        string _tokenText = "";
 
         /// <summary>
         /// Default constructor.
@@ -100,19 +100,19 @@ namespace Mellaria.SAF.SAFParser
                 switch (FetchToken())
                 {
                     case State.Error:
-                        _tokens.Add(new Token(TokenType.Error, _s));
+                        _tokens.Add(new Token(TokenType.Error, _tokenText));
                         break;
                     case State.Identifier:
-                        _tokens.Add(new Token(TokenType.Identifier, _s));
+                        _tokens.Add(new Token(TokenType.Identifier, _tokenText));
                         break;
                     case State.Number:
-                        _tokens.Add(new Token(TokenType.Number, _s));
+                        _tokens.Add(new Token(TokenType.Number, _tokenText));
                         break;
                     case State.Operator:
-                        _tokens.Add(new Token(TokenType.Operator, _s));
+                        _tokens.Add(new Token(TokenType.Operator, _tokenText));
                         break;
                     case State.String:
-                        _tokens.Add(new Token(TokenType.String, _s));
+                        _tokens.Add(new Token(TokenType.String, _tokenText));
                         break;
                     case State.EOF:
                         break;
@@ -127,7 +127,7 @@ namespace Mellaria.SAF.SAFParser
 
         /// <summary>
         /// Runs the state machine from Start until a final state returns a token kind, with its
-        /// text in _s. The loop also stops if a handler returns EOF.
+        /// text in _tokenText. The loop also stops if a handler returns EOF.
         /// </summary>
         State FetchToken()
         {
@@ -361,7 +361,7 @@ namespace Mellaria.SAF.SAFParser
                     break;
                 default:
                     // A '.' or ',' followed by a digit turns into a number, so ".5" yields Number
-                    // ".5". The separator is already in _s, so the number keeps it.
+                    // ".5". The separator is already in _tokenText, so the number keeps it.
                     if ((LastChar(0) == '.' || LastChar(0) == ',') && (Char.IsNumber(c)))
                     {
                         PushState(c, State.NumberStart);
@@ -379,12 +379,12 @@ namespace Mellaria.SAF.SAFParser
 
         void ClearToken()
         {
-            _s = "";
+            _tokenText = "";
         }
 
         void PushState(char c, State s)
         {
-            _s += c.ToString();
+            _tokenText += c.ToString();
             _state = s;
         }
 
