@@ -366,9 +366,7 @@ namespace Mellaria.SAF.SAFParser
 
             Match(TokenType.Operator, OperatorType.RParen);
 
-            LexerToken t1 = default(LexerToken);
-            t1 = ComputeFunction(t1, name, pValues.ToArray());
-            TokenStack.Push(t1);
+            TokenStack.Push(ComputeFunction(default(LexerToken), name, pValues.ToArray()));
         }
 
         /// <summary>
